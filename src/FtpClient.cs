@@ -719,7 +719,8 @@ namespace Valmebex.Communications.FTP
             var sb = new StringBuilder();
             foreach (var section in sections)
             {
-                sb.Append(section.Trim(FtpClient.DIRECTORY_SEPERATOR));
+                // The first section keeps its leading separator, so an absolute path stays absolute.
+                sb.Append(sb.Length == 0 ? section.TrimEnd(FtpClient.DIRECTORY_SEPERATOR) : section.Trim(FtpClient.DIRECTORY_SEPERATOR));
                 sb.Append(FtpClient.DIRECTORY_SEPERATOR);
             }
             // Removes the separator appended after the last section; with no sections this throws,
@@ -876,14 +877,12 @@ namespace Valmebex.Communications.FTP
 
         public bool SendCommand(String dataCommand, String data, FtpDataType dataDirection, IEnumerable<FtpCodes> expectedCodes, TransferProgressCallback callback = null)
         {
-            // The callback argument is not passed on, so no progress is reported through this
-            // overload.
-            return SendCommand(new Custom(dataCommand, dataDirection, expectedCodes.ToArray()), data, null);
+            return SendCommand(new Custom(dataCommand, dataDirection, expectedCodes.ToArray()), data, callback);
         }
         public bool SendCommand(String dataCommand, Stream buffer, FtpDataType dataDirection, IEnumerable<FtpCodes> expectedCodes, TransferProgressCallback callback = null)
         {
             var command = new Custom(dataCommand, dataDirection, expectedCodes.ToArray());
-            bool result = this.SendCommand(command, buffer, null);
+            bool result = this.SendCommand(command, buffer, callback);
             return result;
         }
 
@@ -969,8 +968,9 @@ namespace Valmebex.Communications.FTP
                             buffer.Flush();
 
                             // Each transfer uses a fresh data connection, so it is closed here
-                            // even on success.
-                            dataClient.Client.Close();
+                            // even on success; RetrieveData and SendData may have closed it, which
+                            // leaves Client null.
+                            dataClient.Client?.Close();
                             dataClient.Close();
                         }
                     }
