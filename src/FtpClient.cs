@@ -1628,7 +1628,7 @@ namespace Valmebex.Communications.FTP
 
                 
             X509CertificateCollection certificates = new X509CertificateCollection();
-            io.AuthenticateAsClient(m_FtpClientSettings.ServerName, certificates, SslProtocols.Default, false);
+            io.AuthenticateAsClient(m_FtpClientSettings.ServerName, certificates, SslProtocols.Tls12, false);
 
             if (IsControl)
             {
