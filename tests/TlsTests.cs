@@ -28,14 +28,13 @@ namespace Valmebex.Communications.FTP.Tests
             request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
             using var authority = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-2), DateTimeOffset.Now.AddDays(2));
             m_Authority = X509CertificateLoader.LoadCertificate(authority.RawData);
+            Trusted = WriteServerPem("trusted.pem", authority);
+            Untrusted = WriteServerPem("untrusted.pem", null);
             using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.ReadWrite);
                 store.Add(m_Authority);
             }
-
-            Trusted = WriteServerPem("trusted.pem", authority);
-            Untrusted = WriteServerPem("untrusted.pem", null);
         }
 
         public string Folder { get; private set; }
