@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -137,6 +139,24 @@ namespace Valmebex.Communications.FTP.Tests
             var back = new MemoryStream();
             Assert.True(client.Retrieve("/", "f.txt", back));
             Assert.Equal("fallback", Encoding.UTF8.GetString(back.ToArray()));
+        }
+
+        [Fact]
+        public void ForceFallbackSwitchOnTheExampleCommandLine()
+        {
+            using var server = new TestServer();
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "Valmebex.Communications.FTP.Example.dll"),
+                server.Host, server.Port.ToString(), TestServer.User, TestServer.Password, "-forceftpfallback" })
+                start.ArgumentList.Add(argument);
+            using var example = Process.Start(start);
+            string output = example.StandardOutput.ReadToEnd();
+            example.WaitForExit();
+
+            Assert.Equal(0, example.ExitCode);
+            Assert.Contains("Passive mode failed, falling back to active mode.", output);
+            Assert.Contains("Active mode fallback successful.", output);
+            Assert.Contains("Retrieved: Hello from the example.", output);
         }
     }
 }
