@@ -968,7 +968,7 @@ namespace Valmebex.Communications.FTP
                             buffer.Flush();
 
                             // Each transfer uses a fresh data connection, so it is closed here
-                            // even on success; RetrieveData and SendData may have closed it, which
+                            // even on success; RetrieveData and SendData have closed it already, which
                             // leaves Client null.
                             dataClient.Client?.Close();
                             dataClient.Close();
