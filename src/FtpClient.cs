@@ -5,6 +5,7 @@ using System.Text;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Valmebex.Communications.FTP.Commands;
 using Valmebex.Communications.FTP.Storage;
 using System.Security.Cryptography.X509Certificates;
@@ -338,10 +339,11 @@ namespace Valmebex.Communications.FTP
             bool result = false;
             directoryPath = directoryPath.TrimEnd(FtpClient.DIRECTORY_SEPERATOR);
             // The last path segment is the name looked up, the rest is the listed parent; for
-            // "/a/b/" the trailing slash is dropped, giving directory "b" and root "/a". A path
-            // with no separator throws here because LastIndexOf returns -1.
-            var directory = directoryPath.Substring(directoryPath.LastIndexOf(DIRECTORY_SEPERATOR)).Trim(DIRECTORY_SEPERATOR);
-            var root = directoryPath.Remove(directoryPath.LastIndexOf(DIRECTORY_SEPERATOR));
+            // "/a/b/" the trailing slash is dropped, giving directory "b" and root "/a". "/a" lists
+            // root "/", and a name with no separator is looked up in the current directory ("").
+            int separator = directoryPath.LastIndexOf(DIRECTORY_SEPERATOR);
+            var directory = directoryPath.Substring(separator + 1);
+            var root = separator > 0 ? directoryPath.Remove(separator) : directoryPath.Substring(0, separator + 1);
 
             var listing = new List<FtpStorage>();
             if (this.ListDirectory<FtpStorage>(root, out listing))
@@ -543,7 +545,8 @@ namespace Valmebex.Communications.FTP
             // empty directory names.
             var path = a_strNewDirectory.Split(new char[] { FtpClient.DIRECTORY_SEPERATOR }, StringSplitOptions.RemoveEmptyEntries);
 
-            var progress = "";
+            // An absolute path starts from the root, a relative one from the current directory.
+            var progress = a_strNewDirectory.StartsWith(FtpClient.DIRECTORY_SEPERATOR) ? FtpClient.DIRECTORY_SEPERATOR.ToString() : "";
 
             foreach (var part in path)
             {
@@ -719,12 +722,14 @@ namespace Valmebex.Communications.FTP
             var sb = new StringBuilder();
             foreach (var section in sections)
             {
-                // The first section keeps its leading separator, so an absolute path stays absolute.
+                // The first section keeps its leading separator, so an absolute path stays absolute;
+                // an empty first section adds none, so a relative path stays relative.
                 sb.Append(sb.Length == 0 ? section.TrimEnd(FtpClient.DIRECTORY_SEPERATOR) : section.Trim(FtpClient.DIRECTORY_SEPERATOR));
-                sb.Append(FtpClient.DIRECTORY_SEPERATOR);
+                if (sb.Length > 0 || section.Length > 0)
+                    sb.Append(FtpClient.DIRECTORY_SEPERATOR);
             }
-            // Removes the separator appended after the last section; with no sections this throws,
-            // as Length becomes -1.
+            // Removes the separator appended after the last section; with no sections, or only
+            // empty ones, this throws, as Length becomes -1.
             sb.Length -= 1;
             return sb.ToString();
         }
@@ -776,11 +781,12 @@ namespace Valmebex.Communications.FTP
                 FtpReply reply = null;
                 try
                 {
-                    NetworkStream ns = m_ctrlClient.GetStream();
-                    if (IsConnected)
+                    NetworkStream ns = m_ctrlClient?.GetStream();
+                    if (IsConnected && !(m_ctrlStreamReader.BaseStream is SslStream))
                     {
                         // Stale bytes left on the control stream, such as a late reply, are
-                        // discarded so that the next GetReply reads the reply to this command.
+                        // discarded so that the next GetReply reads the reply to this command. Under
+                        // TLS they are records that only the SslStream may read, so none are dropped.
                         byte[] dr = new byte[1024];
                         while (ns.DataAvailable)
                         {
@@ -962,7 +968,7 @@ namespace Valmebex.Communications.FTP
 
                             // The reply read after the transfer closes is kept as the error when
                             // the transfer did not end with ClosingDataConnection.
-                            if (!result && finalResult != null)
+                            if (!result && finalResult != null && finalResult.Code != FtpCodes.ClosingDataConnection)
                                 GlobalFtpException = new CommandFailedException(finalResult);
 
                             buffer.Flush();
@@ -972,6 +978,12 @@ namespace Valmebex.Communications.FTP
                             // leaves Client null.
                             dataClient.Client?.Close();
                             dataClient.Close();
+                        }
+                        else
+                        {
+                            // No data connection came, so nothing was transferred; GetDataClient
+                            // has recorded why.
+                            result = false;
                         }
                     }
                 }
@@ -1023,6 +1035,7 @@ namespace Valmebex.Communications.FTP
 
         private bool RetrieveData(TcpClient client, Stream outputStream, TransferProgressCallback callback, out FtpReply finalResult)
         {
+            bool result = true;
             finalResult = null;
             if (client == null)
             {
@@ -1060,6 +1073,8 @@ namespace Valmebex.Communications.FTP
             }
             catch (Exception ex)
             {
+                result = false;
+                this.GlobalFtpException = ex;
                 this.FireMessageLog(MessageState.Error, String.Format("{0} ({1})", Language.srFailedToRetrieve, ex.Message));
             }
             finally
@@ -1073,9 +1088,8 @@ namespace Valmebex.Communications.FTP
                 finalResult = GetReply();
             }
 
-            // Success depends only on the server's final reply, not on whether the read loop
-            // threw.
-            return finalResult.Code == FtpCodes.ClosingDataConnection;
+            // Success needs both a read loop that did not throw and the server's final reply.
+            return result && finalResult.Code == FtpCodes.ClosingDataConnection;
         }
 
         /// <summary>
@@ -1094,6 +1108,7 @@ namespace Valmebex.Communications.FTP
 
         private bool SendData(TcpClient client, Stream stream, TransferProgressCallback callback, out FtpReply finalResult)
         {
+            bool result = true;
             finalResult = null;
 
             Stream io = null;
@@ -1130,6 +1145,8 @@ namespace Valmebex.Communications.FTP
             }
             catch (Exception ex)
             {
+                result = false;
+                this.GlobalFtpException = ex;
                 this.FireMessageLog(MessageState.Error, String.Format("{0} ({1})", Language.srFailedToSend, ex.Message));
             }
             finally
@@ -1142,7 +1159,7 @@ namespace Valmebex.Communications.FTP
                 finalResult = GetReply();
             }
 
-            return finalResult.Code == FtpCodes.ClosingDataConnection;
+            return result && finalResult.Code == FtpCodes.ClosingDataConnection;
         }
 
         /// <summary>
@@ -1533,7 +1550,9 @@ namespace Valmebex.Communications.FTP
                 if (m_DataListener != null)
                 {
                     // The accept completes on another thread and writes client through the
-                    // closure; the wait below gives it up to 20 seconds.
+                    // closure; the wait below is on the callback's own signal, so client is set
+                    // before the listener closes, and gives it up to 20 seconds.
+                    var accepted = new ManualResetEvent(false);
                     var testConnectionAsync = m_DataListener.BeginAcceptTcpClient((res) =>
                         {
                             try
@@ -1547,11 +1566,12 @@ namespace Valmebex.Communications.FTP
                             {
 
                             }
+                            accepted.Set();
                         }, m_DataListener);
 
                     // A timed-out wait returns with client still null; closing the listener then
                     // ends the pending accept, whose exception the callback ignores.
-                    testConnectionAsync.AsyncWaitHandle.WaitOne(20000);
+                    accepted.WaitOne(20000);
 
                     CloseActiveModeListener();
 
@@ -1628,7 +1648,7 @@ namespace Valmebex.Communications.FTP
 
                 
             X509CertificateCollection certificates = new X509CertificateCollection();
-            io.AuthenticateAsClient(m_FtpClientSettings.ServerName, certificates, SslProtocols.Tls12, false);
+            io.AuthenticateAsClient(m_FtpClientSettings.ServerName.Replace("ftp://", "").Trim(DIRECTORY_SEPERATOR), certificates, SslProtocols.Tls12 | SslProtocols.Tls13, false);
 
             if (IsControl)
             {
@@ -1806,9 +1826,9 @@ namespace Valmebex.Communications.FTP
             bool result = true;
             if (result = this.SendCommand(new CWD(a_strDirectory[0]), true))
             {
-                // The stored working directory is the string passed in, not a value confirmed by
-                // the server; a relative path stays relative.
-                m_WorkingDir.CurrentDirectory = a_strDirectory[0];
+                // The stored working directory is the one the server names after the change, so a
+                // relative path is stored as the absolute path it led to.
+                PWD();
             }
 
             return result;

@@ -29,7 +29,7 @@ namespace Valmebex.Communications.FTP.Tests
             Assert.Equal("data", Encoding.UTF8.GetString(back.ToArray()));
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -82,6 +82,16 @@ namespace Valmebex.Communications.FTP.Tests
                 Assert.All(ports, p => Assert.Equal(port, p));
             if (behavior == ActiveModePort.PortRange)
                 Assert.All(ports, p => Assert.InRange(p, port, port + 19));
+        }
+
+        [Fact]
+        public void ActiveFailsWhenTheServerNeverConnects()
+        {
+            using var server = new TestServer("--silent-port");
+            var client = server.Connect(s => s.UseActiveMode = true);
+
+            Assert.False(client.ListDirectory(out List<FtpStorage> listing));
+            Assert.IsType<TimeoutException>(client.GetLastException());
         }
 
         [Fact]

@@ -44,6 +44,13 @@ namespace Valmebex.Communications.FTP.Tests
             Assert.True(client.PrintWorkingDirectory(out string directory));
             Assert.Equal("/sub", directory);
             Assert.False(client.ChangeWorkingDirectory("/missing"));
+
+            File.WriteAllText(Path.Combine(server.Home, "sub", "inner.txt"), "y");
+            Assert.True(client.ChangeWorkingDirectory("/"));
+            Assert.True(client.ChangeWorkingDirectory("sub"));
+            Assert.Equal("/sub", client.WorkingDirectory);
+            Assert.True(client.ListDirectory(out List<FtpStorage> listing));
+            Assert.Equal("inner.txt", Assert.Single(listing).Name);
         }
 
         [Theory]
@@ -94,6 +101,10 @@ namespace Valmebex.Communications.FTP.Tests
 
             Assert.True(client.CheckDirectoryExists("/sub/deep"));
             Assert.False(client.CheckDirectoryExists("/sub/none"));
+
+            Assert.True(client.ChangeWorkingDirectory("/sub"));
+            Assert.True(client.CheckDirectoryExists("/sub"));
+            Assert.True(client.CheckDirectoryExists("deep"));
         }
 
         [Fact]
@@ -106,6 +117,12 @@ namespace Valmebex.Communications.FTP.Tests
             Assert.True(client.MakeDirectories("a/b/c"));
             Assert.True(Directory.Exists(Path.Combine(server.Home, "one")));
             Assert.True(Directory.Exists(Path.Combine(server.Home, "a", "b", "c")));
+
+            Assert.True(client.ChangeWorkingDirectory("/one"));
+            Assert.True(client.MakeDirectories("x/y"));
+            Assert.True(client.MakeDirectories("/abs/d"));
+            Assert.True(Directory.Exists(Path.Combine(server.Home, "one", "x", "y")));
+            Assert.True(Directory.Exists(Path.Combine(server.Home, "abs", "d")));
         }
 
         [Fact]
@@ -142,6 +159,10 @@ namespace Valmebex.Communications.FTP.Tests
             Assert.Equal("hello there", File.ReadAllText(Path.Combine(server.Home, "text.txt")));
             Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(server.Home, "data.bin")));
             Assert.Equal((5000, 5000), progress.Last());
+
+            using var writeOnly = new FileStream(Path.GetTempFileName(), FileMode.Open, FileAccess.Write, FileShare.None, 4096, FileOptions.DeleteOnClose);
+            Assert.False(client.Store("/unread.txt", writeOnly));
+            Assert.IsType<NotSupportedException>(client.GetLastException());
         }
 
         [Fact]
@@ -167,6 +188,9 @@ namespace Valmebex.Communications.FTP.Tests
             Assert.Equal(bytes, ((MemoryStream)file.Cache).ToArray());
 
             Assert.False(client.Retrieve("/sub", "missing.bin", new MemoryStream()));
+            File.WriteAllText(Path.Combine(server.Home, "small.txt"), "x");
+            Assert.False(client.Retrieve("/", "small.txt", new MemoryStream(new byte[0], false)));
+            Assert.IsType<NotSupportedException>(client.GetLastException());
         }
 
         [Fact]
@@ -180,6 +204,12 @@ namespace Valmebex.Communications.FTP.Tests
             Assert.False(client.SendCommand("NOOP", FtpCodes.ServiceReady));
             var failure = Assert.IsType<CommandFailedException>(client.GetLastException());
             Assert.Equal(FtpCodes.CommandOK, failure.FtpReply.Code);
+
+            // The server's 425 closes the control connection; the next command reconnects.
+            int closed = DataConnectionTests.FreePort();
+            Assert.False(client.SendCommand(String.Format("PORT 127,0,0,1,{0},{1}", closed / 256, closed % 256)));
+            Assert.False(client.IsConnected);
+            Assert.True(client.SendCommand("NOOP"));
 
             var names = new MemoryStream();
             int progress = 0;
@@ -215,6 +245,7 @@ namespace Valmebex.Communications.FTP.Tests
         {
             Assert.Equal("/a/b/c.txt", FtpClient.PathCombine("/a/", "b", "c.txt"));
             Assert.Equal("a/b", FtpClient.PathCombine("a", "/b/"));
+            Assert.Equal("a/b", FtpClient.PathCombine("", "a", "b"));
             Assert.Equal("a/b/", FtpClient.FormatPath("a", "b"));
             Assert.Equal("a/b/c.txt", FtpClient.FormatFilePath("c.txt", "a", "b"));
         }

@@ -95,6 +95,10 @@ namespace Valmebex.Communications.FTP.Tests
             Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(server.Home, "secret.bin")));
             Assert.Contains("Command AUTH TLS", log);
             Assert.Contains("Command PROT P", log);
+
+            server.Connect(s => { s.UseSecurity = true; s.ServerName = "ftp://" + server.Host + "/"; });
+            using var modern = new TestServer("--certfile", m_Certificates.Trusted, "--tls13-only");
+            Assert.True(modern.Connect(s => s.UseSecurity = true).ListDirectory(out listing));
         }
 
         [Fact]

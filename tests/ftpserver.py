@@ -12,6 +12,7 @@ from pyftpdlib.authorizers import DummyAuthorizer
 from pyftpdlib.handlers import FTPHandler, TLS_FTPHandler
 from pyftpdlib.log import config_logging
 from pyftpdlib.servers import FTPServer
+from OpenSSL import SSL
 
 parser = argparse.ArgumentParser()
 parser.add_argument('--home', required=True)
@@ -21,7 +22,9 @@ parser.add_argument('--host', default='127.0.0.1', help='127.0.0.1 or ::1')
 parser.add_argument('--feat', action='append', default=[], help='a line added to FEAT')
 parser.add_argument('--certfile', help='PEM with certificate and key: explicit TLS')
 parser.add_argument('--implicit', action='store_true', help='TLS before the greeting')
+parser.add_argument('--tls13-only', action='store_true', help='no TLS 1.2 or older')
 parser.add_argument('--broken-pasv', action='store_true', help='PASV names a closed port')
+parser.add_argument('--silent-port', action='store_true', help='PORT is accepted, never connected')
 args = parser.parse_args()
 
 base = TLS_FTPHandler if args.certfile else FTPHandler
@@ -32,6 +35,8 @@ class Handler(base):
         perm=None, auth=False, arg=True, help='Syntax: CLNT <SP> client-name.'))
     auth_failed_timeout = 0
     certfile = args.certfile
+    if args.tls13_only:
+        ssl_options = base.ssl_options | SSL.OP_NO_TLSv1_2
 
     def __init__(self, *a, **kw):
         super().__init__(*a, **kw)
@@ -45,6 +50,12 @@ class Handler(base):
             self.respond('227 Entering passive mode (127,0,0,1,0,1).')
         else:
             super().ftp_PASV(line)
+
+    def ftp_PORT(self, line):
+        if args.silent_port:
+            self.respond('200 PORT noted.')
+        else:
+            super().ftp_PORT(line)
 
     def handle(self):
         if args.implicit:

@@ -36,9 +36,9 @@ namespace Valmebex.Communications.FTP.Commands
             int intOpen = reply.Message.LastIndexOf('(') + 1;
             int intClose = reply.Message.LastIndexOf(')');
 
-            // intOpen can never be -1 because of the +1, so a missing '(' makes it 0 and only a
-            // missing ')' is caught here.
-            if (intOpen == -1 || intClose == -1)
+            // A missing '(' makes intOpen 0 because of the +1; a missing ')' or one before the
+            // last '(' leaves no size to read.
+            if (intOpen == 0 || intClose < intOpen)
             {
                 Size = 0;
                 return;
