@@ -394,12 +394,12 @@ namespace Valmebex.Communications.FTP
                 if (m_serverFeatures.Features.Contains(new MLSD(String.Empty).CommandPrefix))
                 {
                     listingType = DirectoryListingType.MLSD;
-                    result = FtpRetry.Times(1).Do(MLSDRaw, out rawListing, a_strDirectory);
+                    result = FtpRetry.Times(m_intOnce).Do(MLSDRaw, out rawListing, a_strDirectory);
                 }
                 else
                 {
                     listingType = DirectoryListingType.LIST;
-                    result = FtpRetry.Times(1).Do(LISTRaw, out rawListing, a_strDirectory);
+                    result = FtpRetry.Times(m_intOnce).Do(LISTRaw, out rawListing, a_strDirectory);
                 }
 
                 listing = (string)rawListing;
@@ -435,12 +435,12 @@ namespace Valmebex.Communications.FTP
                 if (m_serverFeatures.Features.Contains(new MLSD(String.Empty).CommandPrefix))
                 {
                     listingType = DirectoryListingType.MLSD;
-                    result = FtpRetry.Times(1).Do(MLSDRaw, out rawListing, m_WorkingDir.CurrentDirectory);
+                    result = FtpRetry.Times(m_intOnce).Do(MLSDRaw, out rawListing, m_WorkingDir.CurrentDirectory);
                 }
                 else
                 {
                     listingType = DirectoryListingType.LIST;
-                    result = FtpRetry.Times(1).Do(LISTRaw, out rawListing, m_WorkingDir.CurrentDirectory);
+                    result = FtpRetry.Times(m_intOnce).Do(LISTRaw, out rawListing, m_WorkingDir.CurrentDirectory);
                 }
                 listing = (string)rawListing;
             }
