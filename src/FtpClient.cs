@@ -289,7 +289,7 @@ namespace Valmebex.Communications.FTP
                         result = false;
                     }
                 }
-                catch (System.Security.Authentication.AuthenticationException ex)
+                catch (AuthenticationException ex)
                 {
                     result = false;
                     this.GlobalFtpException = ex;
@@ -900,7 +900,7 @@ namespace Valmebex.Communications.FTP
                 // original text; any read-back gives the input back, and data is only a local
                 // copy.
                 bool result = SendCommand(dataCommand, StringToStream(data), callback);
-                if (dataCommand.DataDirection == Valmebex.Communications.FTP.Commands.FtpDataType.Read)
+                if (dataCommand.DataDirection == FtpDataType.Read)
                 {
                     StreamReader sr = new StreamReader(strm);
                     data = sr.ReadToEnd();
@@ -953,15 +953,15 @@ namespace Valmebex.Communications.FTP
                             FtpReply finalResult = null;
                             switch (dataCommand.DataDirection)
                             {
-                                case Valmebex.Communications.FTP.Commands.FtpDataType.Read:
+                                case FtpDataType.Read:
                                     result = RetrieveData(dataClient, buffer, callback, out finalResult);
                                     break;
 
-                                case Valmebex.Communications.FTP.Commands.FtpDataType.Write:
+                                case FtpDataType.Write:
                                     result = SendData(dataClient, buffer, callback, out finalResult);
                                     break;
 
-                                case Valmebex.Communications.FTP.Commands.FtpDataType.None:
+                                case FtpDataType.None:
                                     result = true;
                                     break;
                             }
@@ -1155,7 +1155,6 @@ namespace Valmebex.Communications.FTP
                     io.Close();
 
                 client.Close();
-                client = null;
                 finalResult = GetReply();
             }
 
@@ -1399,14 +1398,13 @@ namespace Valmebex.Communications.FTP
                     }
                     else
                     {
-                        activeModeClientDetails = new IPEndPoint(((m_ctrlClient.Client.LocalEndPoint as IPEndPoint).Address), port);
+                        activeModeClientDetails = new IPEndPoint((m_ctrlClient.Client.LocalEndPoint as IPEndPoint).Address, port);
                     }
 
                     // Only an IPv6 control socket uses EPRT; PORT can carry IPv4 addresses only.
                     if (m_ctrlClient.Client.AddressFamily == AddressFamily.InterNetworkV6)
                     {
-                        var newEndPoint = new IPEndPoint(activeModeClientDetails.Address, activeModeClientDetails.Port);
-                        EPRT p = new EPRT(newEndPoint);
+                        EPRT p = new EPRT(activeModeClientDetails);
                         result = SendCommand(p, true);
                     }
                     else // We're either using an IPv4/IPv6 hybrid stack (dual stack) or we're using exclusively IPv4.
@@ -1516,7 +1514,7 @@ namespace Valmebex.Communications.FTP
 
                     // The data socket binds to the same local address as the control connection so
                     // both leave from the same interface.
-                    IPEndPoint localEndpoint = new IPEndPoint(((m_ctrlClient.Client.LocalEndPoint as IPEndPoint).Address), 0);
+                    IPEndPoint localEndpoint = new IPEndPoint((m_ctrlClient.Client.LocalEndPoint as IPEndPoint).Address, 0);
                     m_DataClient = new TcpClient(localEndpoint);
                     m_DataClient.Connect(dataConnectionDetails.Address.ToString(), dataConnectionDetails.Port);
                 }
@@ -1893,7 +1891,7 @@ namespace Valmebex.Communications.FTP
                     strm.Seek(0, SeekOrigin.Begin); // go to the beginning.
                     // With several directories only the last successful listing is returned, and
                     // result reflects the last one only.
-                    a_ftpListDetails = (object)sr.ReadToEnd();
+                    a_ftpListDetails = sr.ReadToEnd();
                 }
 
                 strm.SetLength(0);
@@ -1948,7 +1946,7 @@ namespace Valmebex.Communications.FTP
                 if (result = SendCommand(command, strm))
                 {
                     strm.Seek(0, SeekOrigin.Begin); // go to the beginning.
-                    a_ftpListDetails = (object)sr.ReadToEnd();
+                    a_ftpListDetails = sr.ReadToEnd();
                 }
 
                 strm.SetLength(0);
