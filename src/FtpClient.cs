@@ -295,11 +295,11 @@ namespace Valmebex.Communications.FTP
                     this.GlobalFtpException = ex;
                     this.FireMessageLog(MessageState.Error, ex.Message);
                 }
-                catch (Exception abase)
+                catch (Exception ex)
                 {
                     result = false;
-                    this.GlobalFtpException = abase;
-                    this.FireMessageLog(MessageState.Error, abase.Message);
+                    this.GlobalFtpException = ex;
+                    this.FireMessageLog(MessageState.Error, ex.Message);
                 }
 
                 if (result)
@@ -1053,7 +1053,7 @@ namespace Valmebex.Communications.FTP
                 io.ReadTimeout = m_intTimeout;
                 io.WriteTimeout = m_intTimeout;
                 byte[] buffer = new byte[1024];
-                String strReponse = null;
+                String strResponse = null;
                 int read = 0;
                 int total = 0;
 
@@ -1066,10 +1066,10 @@ namespace Valmebex.Communications.FTP
                         callback.Invoke(total, DateTime.Now - start);
                     // Only the last chunk read is decoded for logging, so the Response log entry
                     // holds the tail of the data, not the whole transfer.
-                    strReponse = Encoding.UTF8.GetString(buffer, 0, read);
+                    strResponse = Encoding.UTF8.GetString(buffer, 0, read);
                 } while (read != 0);
 
-                FireMessageLog(FtpClient.MessageState.Response, strReponse);
+                FireMessageLog(FtpClient.MessageState.Response, strResponse);
             }
             catch (Exception ex)
             {

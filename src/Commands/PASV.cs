@@ -34,7 +34,7 @@ namespace Valmebex.Communications.FTP.Commands
                 // LastIndexOf is used so that parentheses earlier in the message text do not hide
                 // the address group.
                 int intClose = reply.Message.LastIndexOf(')');
-                string[] reqIP;
+                string[] hostPort;
 
                 // get ip and port from the reply (227)
                 // Entering Passive Mode (127,0,0,1,7,138)
@@ -42,11 +42,11 @@ namespace Valmebex.Communications.FTP.Commands
                 // Port 7*256 + 138 = 1930
 
                 string ip = reply.Message.Substring(intOpen, intClose - intOpen);
-                reqIP = ip.Split(',');
-                var iaAddress = IPAddress.Parse(string.Format("{0}.{1}.{2}.{3}", reqIP[0], reqIP[1], reqIP[2], reqIP[3]));
+                hostPort = ip.Split(',');
+                var iaAddress = IPAddress.Parse(string.Format("{0}.{1}.{2}.{3}", hostPort[0], hostPort[1], hostPort[2], hostPort[3]));
                 // Each port byte must be 0-255 or byte.Parse throws; for example (127,0,0,1,7,138)
                 // gives port 7*256+138 = 1930.
-                int intPort = byte.Parse(reqIP[4]) * 256 + byte.Parse(reqIP[5]);
+                int intPort = byte.Parse(hostPort[4]) * 256 + byte.Parse(hostPort[5]);
                 DataConnection = new IPEndPoint(iaAddress, intPort);
             }
             catch
